@@ -1,9 +1,8 @@
-// Stands in for Windows Installer's custom action host, which these machines don't have. Like the real host it runs
-// a DTF custom action through CustomActionProxy.InvokeCustomAction, and it answers the session's calls from a
-// property table: msiexec.exe Assembly!Namespace.Class.Method [PROPERTY=VALUE]...
+// Stands in for Windows Installer's custom action host: runs a DTF custom action through CustomActionProxy, answering
+// the session's calls from a property table. Start: msiexec.exe Assembly!Namespace.Class.Method [PROPERTY=VALUE]...
 using System;
 using System.Collections.Generic;
-using System.Linq.Expressions;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
@@ -11,7 +10,7 @@ namespace msiexec
 {
     public class Program
     {
-        private static readonly IntPtr response = Marshal.AllocHGlobal(8 * IntPtr.Size);
+        private static readonly IntPtr responseBuffer = Marshal.AllocHGlobal(8 * IntPtr.Size);
         private static readonly Dictionary<int, string[]> records = new Dictionary<int, string[]>();
         private static IDictionary<string, string> properties;
         private static Delegate remotingDelegate;
@@ -20,28 +19,16 @@ namespace msiexec
 
         public static int Main(string[] args)
         {
-            Dictionary<string, string> table = new Dictionary<string, string>();
-            for (int i = 1; i < args.Length; i++)
-            {
-                string[] pair = args[i].Split(new char[] { '=' }, 2);
-                table[pair[0]] = pair[1];
-            }
-            return Run(args[0], table);
+            return Run(args[0], args.Skip(1).Select(pair => pair.Split(new char[] { '=' }, 2)).ToDictionary(pair => pair[0], pair => pair[1]));
         }
 
-        // Runs the action on a session whose property table is the given dictionary, prints the table after it and
-        // returns the action's result code.
+        // Runs the action on a session whose property table is the dictionary, prints the table and returns the result.
         public static int Run(string action, IDictionary<string, string> table)
         {
             properties = table;
             Assembly dtf = Assembly.Load("Microsoft.Deployment.WindowsInstaller");
             Type delegateType = dtf.GetType("Microsoft.Deployment.WindowsInstaller.MsiRemoteInvoke");
-            ParameterExpression id = Expression.Parameter(delegateType.GetMethod("Invoke").GetParameters()[0].ParameterType);
-            ParameterExpression request = Expression.Parameter(typeof(IntPtr));
-            ParameterExpression responseOut = Expression.Parameter(typeof(IntPtr).MakeByRefType());
-            MethodInfo answer = typeof(Program).GetMethod("Answer", BindingFlags.NonPublic | BindingFlags.Static);
-            Expression body = Expression.Assign(responseOut, Expression.Call(answer, Expression.Convert(id, typeof(int)), request));
-            remotingDelegate = Expression.Lambda(delegateType, body, id, request, responseOut).Compile();
+            remotingDelegate = Delegate.CreateDelegate(delegateType, typeof(Program).GetMethod("Answer", BindingFlags.NonPublic | BindingFlags.Static));
 
             MethodInfo invoke = dtf.GetType("Microsoft.Deployment.WindowsInstaller.CustomActionProxy").GetMethod("InvokeCustomAction");
             int result = (int)invoke.Invoke(null, new object[] { 1, action, Marshal.GetFunctionPointerForDelegate(remotingDelegate) });
@@ -54,7 +41,7 @@ namespace msiexec
         }
 
         // Answers one session call: the request's and the response's fields are (variant type, value) pairs.
-        private static IntPtr Answer(int id, IntPtr request)
+        private static void Answer(int id, IntPtr request, out IntPtr response)
         {
             int result = 0;
             string text = null;
@@ -86,12 +73,12 @@ namespace msiexec
             }
             // MsiGetMode (17) and any other call answer 0.
             Marshal.FreeHGlobal(answerText);
-            answerText = text == null ? IntPtr.Zero : Marshal.StringToHGlobalUni(text);
-            Marshal.WriteInt32(response, 0, 3);
-            Marshal.WriteInt32(response, IntPtr.Size, result);
-            Marshal.WriteInt32(response, 2 * IntPtr.Size, text == null ? 1 : 31);
-            Marshal.WriteIntPtr(response, 3 * IntPtr.Size, answerText);
-            return response;
+            answerText = Marshal.StringToHGlobalUni(text);
+            Marshal.WriteInt32(responseBuffer, 0, 3);
+            Marshal.WriteInt32(responseBuffer, IntPtr.Size, result);
+            Marshal.WriteInt32(responseBuffer, 2 * IntPtr.Size, 31);
+            Marshal.WriteIntPtr(responseBuffer, 3 * IntPtr.Size, answerText);
+            response = responseBuffer;
         }
 
         private static int Int(IntPtr buffer, int field)
