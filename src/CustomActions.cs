@@ -203,16 +203,14 @@ namespace tm_ca_api_db
 
             if (createFleetGateway)
             {
-                // Force fleet gateway db username
+                // Force fleet gateway db username and password
                 dbUsername = "fleet_gateway";
+                dbPassword = defaultFleetGatewayPassword;
 
                 // Create fleet gateway login
                 if (!fleetGatewayLoginExists)
                 {
                     new SqlCommand(createFleetGatewayLoginSql, sqlconnection).ExecuteNonQuery();
-
-                    // Force fleet gateway password
-                    dbPassword = defaultFleetGatewayPassword;
                 }
 
                 // This runs whenever the gateway is requested, even if the login already existed.

@@ -40,7 +40,11 @@ namespace tests
             Assert.Equal("fleet_gateway", properties["DB_USERNAME"]);
             Assert.Equal("<FLEET_GATEWAY_PASSWORD>", properties["DB_PASSWORD"]);
             Assert.Equal("1", properties["DB_CONNECTED"]);
-            new SqlConnection("Data Source=127.0.0.1," + port + ";Initial Catalog=M1FleetV3;User ID=fleet_gateway;Password=<FLEET_GATEWAY_PASSWORD>").Open();
+
+            // A second run finds the login there and still connects.
+            properties = Properties(port, "Sa_Pass1", "1");
+            Assert.Empty(Run(properties));
+            Assert.Equal("1", properties["DB_CONNECTED"]);
         }
 
         [Fact]
