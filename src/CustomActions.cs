@@ -62,8 +62,6 @@ namespace tm_ca_api_db
 
         private static void CheckMssqlDb(Session session)
         {
-            string connectionStringTemplate = "Data Source={0};Initial Catalog={1};User ID={2};Password={3}";
-
             string dbConnection = session["DB_CONNECTION"];
             string dbHost = session["DB_HOST"];
             string dbUsername = session["DB_USERNAME"];
@@ -89,7 +87,7 @@ namespace tm_ca_api_db
             {
                 try
                 {
-                    dbConnectionString = string.Format(connectionStringTemplate, dataSource, possibleDbName, dbUsername, dbPassword);
+                    dbConnectionString = new SqlConnectionStringBuilder { DataSource = dataSource, InitialCatalog = possibleDbName, UserID = dbUsername, Password = dbPassword }.ConnectionString;
                     PossibleDbNamesCount++;
                     sqlconnection = new SqlConnection(dbConnectionString);
 
@@ -117,16 +115,20 @@ namespace tm_ca_api_db
 
             // Receives the connection string of the name that opened, or of the last one tried if
             // none did.
-            CreateMssqlDb(session, dbConnectionString, detectedDbName);
-            // Set only when creation and the credential check both finished without throwing.
-            session["DB_CONNECTED"] = "1";
-            sqlconnection.Close();
+            try
+            {
+                CreateMssqlDb(session, dbConnectionString, detectedDbName);
+                // Set only when creation and the credential check both finished without throwing.
+                session["DB_CONNECTED"] = "1";
+            }
+            finally
+            {
+                sqlconnection.Close();
+            }
         }
 
         private static void CreateMssqlDb(Session session, string dbConnectionString, string detectedDbName)
         {
-            string connectionStringTemplate = "Data Source={0};Initial Catalog={1};User ID={2};Password={3}";
-
             string dbConnection = session["DB_CONNECTION"];
             string dbHost = session["DB_HOST"];
             string dbUsername = session["DB_USERNAME"];
@@ -229,7 +231,7 @@ namespace tm_ca_api_db
             sqlconnection.Close();
 
             // Reconnect to check if user can connect
-            sqlconnection = new SqlConnection(string.Format(connectionStringTemplate, dataSource, detectedInstallationDbName, dbUsername, dbPassword));
+            sqlconnection = new SqlConnection(new SqlConnectionStringBuilder { DataSource = dataSource, InitialCatalog = detectedInstallationDbName, UserID = dbUsername, Password = dbPassword }.ConnectionString);
             sqlconnection.Open();
             sqlconnection.Close();
 

@@ -31,8 +31,8 @@ namespace tests
         [Fact]
         public void FreshServerGetsTheInstallationDatabaseAndTheFleetGateway()
         {
-            int port = new sqlserver.Server(0, "Sa_Pass1").Port;
-            Dictionary<string, string> properties = Properties(port, "Sa_Pass1", "1");
+            int port = new sqlserver.Server(0, "Sa;Pass=1").Port;
+            Dictionary<string, string> properties = Properties(port, "Sa;Pass=1", "1");
 
             Assert.Empty(Run(properties));
 
@@ -42,7 +42,7 @@ namespace tests
             Assert.Equal("1", properties["DB_CONNECTED"]);
 
             // A second run finds the login there and still connects.
-            properties = Properties(port, "Sa_Pass1", "1");
+            properties = Properties(port, "Sa;Pass=1", "1");
             Assert.Empty(Run(properties));
             Assert.Equal("1", properties["DB_CONNECTED"]);
         }
