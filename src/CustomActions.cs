@@ -62,7 +62,6 @@ namespace tm_ca_api_db
 
         private static void CheckMssqlDb(Session session)
         {
-            string dbConnection = session["DB_CONNECTION"];
             string dbHost = session["DB_HOST"];
             string dbUsername = session["DB_USERNAME"];
             string dbPassword = session["DB_PASSWORD"];
@@ -72,7 +71,6 @@ namespace tm_ca_api_db
             // fleet names are only fallbacks.
             string[] PossibleDbNames = { "master", "M1FleetV3", "M1Fleet" };
             string detectedDbName = "";
-            int PossibleDbNamesLength = PossibleDbNames.Length;
             int PossibleDbNamesCount = 0;
             SqlConnection sqlconnection = null;
             bool connected = false;
@@ -81,7 +79,7 @@ namespace tm_ca_api_db
             // "srv01,1433".
             string dataSource = string.IsNullOrEmpty(dbPort) ? dbHost : string.Format("{0},{1}", dbHost, dbPort);
 
-            // Loop over possible datbases to see if we can connect
+            // Loop over possible databases to see if we can connect
             string dbConnectionString = "";
             foreach (string possibleDbName in PossibleDbNames)
             {
@@ -101,7 +99,7 @@ namespace tm_ca_api_db
 
                     // The error is shown only after the last candidate fails, not for each
                     // attempt.
-                    if (PossibleDbNamesCount == PossibleDbNamesLength)
+                    if (PossibleDbNamesCount == PossibleDbNames.Length)
                     {
                         MessageBox.Show(exception.Message, "Error");
                     }
@@ -129,7 +127,6 @@ namespace tm_ca_api_db
 
         private static void CreateMssqlDb(Session session, string dbConnectionString, string detectedDbName)
         {
-            string dbConnection = session["DB_CONNECTION"];
             string dbHost = session["DB_HOST"];
             string dbUsername = session["DB_USERNAME"];
             string dbPassword = session["DB_PASSWORD"];
